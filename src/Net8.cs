@@ -246,6 +246,21 @@ internal static class Net8
     }
 
     /// <summary>
+    /// Sends the extras packet to every connected member.
+    /// </summary>
+    public static void SendExtraPacket(ushort seq, List<SteamConnection> connected, int count)
+    {
+        byte[] data = BuildExtraPacket(seq, count);
+        for (int i = 0; i < connected.Count; i++)
+        {
+            if (connected[i] != null)
+            {
+                connected[i].connection.SendMessage(data);
+            }
+        }
+    }
+
+    /// <summary>
     /// Only length and the four-byte tag are checked. The caller should pass packets through here
     /// before ReadExtraPacket, which assumes a 64-byte buffer.
     /// </summary>
