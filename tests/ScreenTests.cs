@@ -36,6 +36,7 @@ public class ScreenTests
     {
         Game.Load();
         SteamManager manager = Game.Host(3);
+        manager.connectedPlayers.Add(new SteamConnection { id = SteamClient.SteamId, lobby_team = 0 });
         CharacterSelectHandler_online screen = Screen(out TeamSelector selector);
         screen.networkPlayerBoxes[3].isVisible = true;
 

@@ -107,16 +107,15 @@ namespace BoplEight.Patches
                         }
                         else
                         {
-                            position += new Vec2(spacing, -(spacing * (Fix)0.5f));
+                            position += new Vec2(spacing * (Fix)(pos - 1), -(spacing * (Fix)0.5f));
                         }
                     }
                     else
                     {
                         // The first player of a team stays on the point; the second moves left and
-                        // down, the third and later move right and down, so a fourth teammate
-                        // lands on the third.
+                        // down, the third and later move right and down, each a further spacing right.
                         if (pos == 1) position -= new Vec2(spacing, spacing * (Fix)0.5f);
-                        else if (pos >= 2) position += new Vec2(spacing, -(spacing * (Fix)0.5f));
+                        else if (pos >= 2) position += new Vec2(spacing * (Fix)(pos - 1), -(spacing * (Fix)0.5f));
                     }
 
                     player.playersAndClonesStillAlive = 1;

@@ -172,11 +172,12 @@ internal static class OnlineUi
         List<SteamConnection> connected = SteamManager.instance.connectedPlayers;
         bool isOwner = SteamManager.instance.currentLobby.IsOwnedBy(SteamClient.SteamId);
         int localTeam = selectBox.playerInit.team;
+        ulong localId = SteamClient.SteamId.Value;
         var used = new bool[Net8.MaxPlayers];
         for (int index = 0; index < connected.Count; index++)
         {
             SteamConnection connection = connected[index];
-            if (connection == null)
+            if (connection == null || connection.id.Value == localId)
             {
                 continue;
             }
@@ -189,7 +190,7 @@ internal static class OnlineUi
         }
 
         // Reassignment happens for the owner, or when the current team is out of range or already
-        // held. The list includes the local connection, so its own team counts as used.
+        // held by another connection; the local connection's own team is not counted as used.
         if (isOwner || localTeam < 0 || localTeam >= Net8.MaxPlayers || used[localTeam])
         {
             int free = -1;
