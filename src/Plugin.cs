@@ -29,12 +29,12 @@ public sealed class Plugin : BaseUnityPlugin
         MaxPlayersConfig = Config.Bind(
             "General",
             "MaxPlayers",
-            8,
-            new ConfigDescription("Maximum number of players in a lobby (4-8).", new AcceptableValueRange<int>(4, 8)));
+            Net8.HardMaxPlayers,
+            new ConfigDescription("Maximum number of players in a lobby (4-8).", new AcceptableValueRange<int>(4, Net8.HardMaxPlayers)));
 
         // Clamped again because the config range does not stop a hand-edited file from holding
         // out-of-range values.
-        MaxPlayers = Mathf.Clamp(MaxPlayersConfig.Value, 4, 8);
+        MaxPlayers = Mathf.Clamp(MaxPlayersConfig.Value, 4, Net8.HardMaxPlayers);
         Net8.MaxPlayers = MaxPlayers;
         // Set before PatchAll and any scene loads, so code reading these limits sees the
         // configured value from the start.

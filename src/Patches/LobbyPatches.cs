@@ -80,7 +80,7 @@ namespace BoplEight.Patches
             {
                 // Only 64-byte messages can be extras packets; everything else goes straight to
                 // the game's handler.
-                if (size != 64) return true;
+                if (size != Net8.ExtraPacketSize) return true;
                 try
                 {
                     var bytes = new byte[size];
