@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using BoplFixedMath;
 using HarmonyLib;
 using UnityEngine;

@@ -1,7 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using BepInEx.Logging;
 using HarmonyLib;
 using Steamworks;
 using UnityEngine;
@@ -129,7 +129,7 @@ namespace BoplEight.Patches
                 // A player id is the slot index plus one.
                 for (int i = 0; i < n; i++) if (slots[i].SteamId == localId) { localPlayerId = i + 1; break; }
 
-                var clients = new System.Collections.Generic.List<Client>();
+                var clients = new List<Client>();
                 for (int m = 0; m < manager.connectedPlayers.Count; m++)
                 {
                     var member = manager.connectedPlayers[m];
@@ -176,7 +176,7 @@ namespace BoplEight.Patches
                 if (colors == null || icons == null) { Plugin.Log.LogError("Could not resolve PlayerColors or ability icons; aborting start."); return; }
 
                 var slots = Net8.GetSlots();
-                var players = new System.Collections.Generic.List<Player>(n);
+                var players = new List<Player>(n);
                 for (int i = 0; i < n; i++)
                 {
                     var slot = slots[i];
@@ -244,9 +244,9 @@ namespace BoplEight.Patches
                 player.AbilityIcons.Add(named.sprite);
             }
 
-            private static int CountTeams(System.Collections.Generic.List<Player> players)
+            private static int CountTeams(List<Player> players)
             {
-                var teams = new System.Collections.Generic.HashSet<int>();
+                var teams = new HashSet<int>();
                 for (int i = 0; i < players.Count; i++) teams.Add(players[i].Team);
                 return teams.Count;
             }

@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
-using BepInEx.Logging;
 using HarmonyLib;
-using Steamworks;
-using Steamworks.Data;
 using UnityEngine;
 using UnityEngine.UI;
 
