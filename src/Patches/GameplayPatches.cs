@@ -82,16 +82,16 @@ namespace BoplEight.Patches
                     var player = players[i];
                     // The rank of the team in ascending order, not the team number, selects the
                     // spawn point.
-                    int quadrant = Array.IndexOf(orderedTeams, player.Team);
-                    var position = teamSpawn[Mathf.Clamp(quadrant, 0, teamSpawn.Length - 1)];
+                    int teamRank = Array.IndexOf(orderedTeams, player.Team);
+                    var position = teamSpawn[Mathf.Clamp(teamRank, 0, teamSpawn.Length - 1)];
                     // Post-increment: the first player of a team gets 0, the second 1, and so on.
-                    int pos = countInTeam[player.Team]++;
+                    int indexInTeam = countInTeam[player.Team]++;
 
                     // Teams beyond the level's spawn points share a reused point; the first player
                     // moves toward the centroid so they don't spawn on top of the original team.
-                    if (quadrant >= teamSpawnPoints.Length)
+                    if (teamRank >= teamSpawnPoints.Length)
                     {
-                        if (pos == 0)
+                        if (indexInTeam == 0)
                         {
                             var toward = Vec2.NormalizedSafe(centroid - position);
                             // A reused point that already sits on the centroid gives a zero
@@ -100,21 +100,21 @@ namespace BoplEight.Patches
                             // With spacing 2 the first player moves 3 units toward the centroid.
                             position += toward * spacing * (Fix)1.5f;
                         }
-                        else if (pos == 1)
+                        else if (indexInTeam == 1)
                         {
                             position -= new Vec2(spacing, spacing * (Fix)0.5f);
                         }
                         else
                         {
-                            position += new Vec2(spacing * (Fix)(pos - 1), -(spacing * (Fix)0.5f));
+                            position += new Vec2(spacing * (Fix)(indexInTeam - 1), -(spacing * (Fix)0.5f));
                         }
                     }
                     else
                     {
                         // The first player of a team stays on the point; the second moves left and
                         // down, the third and later move right and down, each a further spacing right.
-                        if (pos == 1) position -= new Vec2(spacing, spacing * (Fix)0.5f);
-                        else if (pos >= 2) position += new Vec2(spacing * (Fix)(pos - 1), -(spacing * (Fix)0.5f));
+                        if (indexInTeam == 1) position -= new Vec2(spacing, spacing * (Fix)0.5f);
+                        else if (indexInTeam >= 2) position += new Vec2(spacing * (Fix)(indexInTeam - 1), -(spacing * (Fix)0.5f));
                     }
 
                     player.playersAndClonesStillAlive = 1;
